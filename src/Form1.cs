@@ -1,7 +1,9 @@
 using System;
 using System.Windows.Forms;
 using System.Drawing;
+using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 
 // Header Files for I/O Operations
@@ -233,6 +235,64 @@ namespace DataLoggerGUI
         }
 
 
+
+        /// <summary>
+        /// Read Thread: listens on the monitor port, takes each connection until the sender
+        /// closes it and sends what arrives to temp.txt and the Log window
+        /// </summary>
+        public void Listen()
+        {
+            string port = Porttxt.Text;
+            try
+            {
+                server = new TcpListener(IPAddress.Any, Convert.ToInt32(port));
+                server.Start();
+                PortStr = ((IPEndPoint)server.LocalEndpoint).Port.ToString();
+                Invoke(new UpdateTextCallback(UpdateText));
+
+                byte[] buffer = new byte[4096];
+                while (true)
+                {
+                    sock = server.AcceptSocket();
+                    int count = 1;
+                    while (count > 0)
+                    {
+                        // Poll only waits for data; while AllowRead is false it stays in the socket
+                        if (sock.Poll(100000, SelectMode.SelectRead) && AllowRead)
+                        {
+                            count = sock.Receive(buffer);
+                            if (count > 0)
+                            {
+                                FileStream temp = new FileStream("temp.txt", FileMode.Append);
+                                temp.Write(buffer, 0, count);
+                                temp.Close();
+
+                                LogStr = Encoding.ASCII.GetString(buffer, 0, count);
+                                ReadStart = true;
+                                Invoke(new UpdateTextCallback(UpdateText));
+                            }
+                        }
+                        else if (!AllowRead)
+                            Thread.Sleep(100);
+                    }
+                    sock.Close();
+                }
+            }
+            catch (ThreadAbortException)
+            {
+                // the window is closing: Form1_FormClosing stops the listener
+            }
+            catch (Exception ex)
+            {
+                if (sock != null)
+                    sock.Close();
+                if (server != null)
+                    server.Stop();
+                ErrStr = "Port " + port + ": " + ex.Message + "  ";
+                valFlg = 0;  // the next Start click starts a new listener
+                Invoke(new UpdateTextCallback(UpdateText));
+            }
+        }
 
 
         // This delegate enables asynchronous calls for setting
