@@ -144,7 +144,7 @@ namespace DataLoggerGUI.Tests
 
             other.Stop();
             Click("btnStartStop");
-            Until(() => Log != "", 1);
+            Until(() => Log != "", 1);  // nothing shows yet: this gives the new listener a second to start
             Send(int.Parse(port), "SP2;");
             Until(() => Log == "SP2;");
             Assert.Equal("SP2;", Log);
