@@ -168,7 +168,7 @@ namespace DataLoggerGUI
             this.ClearBtn.TabIndex = 7;
             this.ClearBtn.Text = "Clear Data";
             this.ClearBtn.UseVisualStyleBackColor = true;
-            this.ClearBtn.Click += new System.EventHandler(this.button1_Click);
+            this.ClearBtn.Click += new System.EventHandler(this.ClearBtn_Click);
             // 
             // Form1
             // 
@@ -447,7 +447,7 @@ namespace DataLoggerGUI
 
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void ClearBtn_Click(object sender, EventArgs e)
         {
             try
             {
