@@ -199,8 +199,6 @@ namespace DataLoggerGUI
         /// <param name="e">The event aguments</param>
         public void btnStartStop_Click(Object sender, EventArgs e)
         {
-            bool debug = true;
-
             if (valFlg == 0)
             {
                 AllowRead = true; //for the first startup
@@ -216,8 +214,7 @@ namespace DataLoggerGUI
             }
             else
             { 
-                // Since debug is always true, this tests whether reading is currently allowed.
-                if(AllowRead==debug) 
+                if(AllowRead) 
                 {
                     // stop the thread
                     btnStartStop.Text = "Continue Read";
