@@ -371,7 +371,6 @@ namespace DataLoggerGUI
                 // The working directory is captured before the dialog opens, so Mypath names the
                 // temp file in the original directory.
                 WorkingDirectory = Directory.GetCurrentDirectory();
-                Mypath = WorkingDirectory;
                 Mypath = WorkingDirectory + "\\temp.txt";
 
             }
